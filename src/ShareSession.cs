@@ -91,8 +91,8 @@ public sealed class ShareSession
                 Online = true;
                 Notice = null;
                 attempt = 0;
-                _first.TrySetResult(true);
                 Changed?.Invoke();
+                _first.TrySetResult(true);
                 await Serve(wire);
             }
             catch (Exception caught)

@@ -18,7 +18,7 @@ public sealed class Rig : IDisposable
     internal static void Setup()
     {
         Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("cysalix-home").FullName);
-        AppModel.RetryPause = TimeSpan.FromMilliseconds(100);
+        AppModel.RetryPause = TimeSpan.FromMilliseconds(200);
     }
 
     public static string Home => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
@@ -63,8 +63,8 @@ public sealed class Rig : IDisposable
 
     public static async Task Until(Func<bool> condition)
     {
-        for (var i = 0; i < 150 && !condition(); i++)
-            await Task.Delay(100);
+        for (var i = 0; i < 750 && !condition(); i++)
+            await Task.Delay(20);
         Assert.True(condition());
     }
 
