@@ -519,7 +519,7 @@ public sealed class AppModel
         try
         {
             var seen = await Wire.Probe(Settings);
-            Status = Clean(Fingerprint) == seen ? "Der Fingerabdruck stimmt mit dem Server überein." : $"Der Server zeigt einen anderen Fingerabdruck: {seen}";
+            Status = (Clean(Fingerprint) == seen ? "Der Fingerabdruck stimmt überein" : "Der Fingerabdruck weicht ab") + $"; der Server zeigt {seen}.";
         }
         catch (Exception caught)
         {

@@ -81,7 +81,7 @@ public sealed class ViewerLink : INotifyPropertyChanged
             }
             catch (Exception caught)
             {
-                reason = caught.Message;
+                reason = $"Keine Verbindung: {caught.Message}";
                 if (!_closed)
                     AppLog.Write($"Sitzung {_code}: {caught.Message}");
             }

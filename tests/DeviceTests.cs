@@ -52,11 +52,11 @@ public class DeviceTests
         var model = await rig.Model("host@example.org");
         model.Fingerprint = string.Join(":", rig.Relay.Fingerprint.ToLower().Chunk(2).Select(pair => new string(pair)));
         await model.ProbeCertificate();
-        Assert.Equal("Der Fingerabdruck stimmt mit dem Server überein.", model.Status);
+        Assert.Equal($"Der Fingerabdruck stimmt überein; der Server zeigt {rig.Relay.Fingerprint}.", model.Status);
 
         model.Fingerprint = "00";
         await model.ProbeCertificate();
-        Assert.Contains(rig.Relay.Fingerprint, model.Status);
+        Assert.StartsWith("Der Fingerabdruck weicht ab", model.Status);
         model.SaveFingerprint();
         await model.StartHost();
         Assert.Equal(("error", AppMode.Home), (model.State, model.Mode));
