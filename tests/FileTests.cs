@@ -12,10 +12,7 @@ public class FileTests
     public async Task BothSidesBrowseDownloadAndUpload()
     {
         using var rig = new Rig();
-        var host = await rig.Model("host@example.org");
-        await host.StartHost();
-        var viewer = await rig.Model("viewer@example.org");
-        var link = await Rig.Join(viewer, host.Code, host.SessionPassword);
+        var (host, viewer, link) = await rig.Shared();
         var remote = Directory.CreateDirectory(Path.Combine(Rig.Home, "Projekt-Dateien")).FullName;
         File.WriteAllText(Path.Combine(remote, "plan.txt"), "Plan");
         var local = Directory.CreateDirectory(Path.Combine(Rig.Home, "Ablage-Lokal")).FullName;

@@ -44,6 +44,15 @@ public sealed class Rig : IDisposable
         return model;
     }
 
+    /// <summary>A host sharing its screen and a viewer joined to it.</summary>
+    public async Task<(AppModel Host, AppModel Viewer, ViewerLink Link)> Shared()
+    {
+        var host = await Model("host@example.org");
+        await host.StartHost();
+        var viewer = await Model("viewer@example.org");
+        return (host, viewer, await Join(viewer, host.Code, host.SessionPassword));
+    }
+
     /// <summary>Joins through the model; a host that has not listened again yet is asked once more.</summary>
     public static async Task<ViewerLink> Join(AppModel viewer, string code, string password)
     {

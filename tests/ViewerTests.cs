@@ -12,10 +12,7 @@ public class ViewerTests
     public async Task TwoSessionsShowWhatTheirHostsSend()
     {
         using var rig = new Rig();
-        var viewer = await rig.Model("viewer@example.org");
-        var host = await rig.Model("host@example.org");
-        await host.StartHost();
-        var first = await Rig.Join(viewer, host.Code, host.SessionPassword);
+        var (host, viewer, first) = await rig.Shared();
 
         // The second host is played over the wire.
         using var played = await Wire.Open(host.Settings);
@@ -50,10 +47,7 @@ public class ViewerTests
     public async Task DroppedFileReachesTheHostsDownloads()
     {
         using var rig = new Rig();
-        var host = await rig.Model("host@example.org");
-        await host.StartHost();
-        var viewer = await rig.Model("viewer@example.org");
-        var link = await Rig.Join(viewer, host.Code, host.SessionPassword);
+        var (host, viewer, link) = await rig.Shared();
         var file = Path.Combine(Rig.NewFolder(), "bericht-drop.txt");
         File.WriteAllText(file, "Inhalt");
 
@@ -68,10 +62,7 @@ public class ViewerTests
     public async Task LostRelayIsRetriedThenGivenUp()
     {
         var rig = new Rig();
-        var host = await rig.Model("host@example.org");
-        await host.StartHost();
-        var viewer = await rig.Model("viewer@example.org");
-        var link = await Rig.Join(viewer, host.Code, host.SessionPassword);
+        var (host, viewer, link) = await rig.Shared();
 
         rig.Dispose();
         await Rig.Until(() => link.Notice is { Retrying: true, Limit: AppModel.RetryLimit });
