@@ -124,7 +124,6 @@ public sealed class ShareSession
                 await Task.Delay(AppModel.RetryPause);
             }
         }
-        Online = false;
         Changed?.Invoke();
     }
 
