@@ -470,8 +470,7 @@ public partial class MainWindow : Window
         if (notice == null || _model.ShowConnect)
         {
             NoticeLayer.Visibility = Visibility.Collapsed;
-            if (notice == null)
-                return;
+            return;
         }
         NoticeLayer.Visibility = Visibility.Visible;
         NoticeTitle.Text = notice.Retrying ? "Verbindung unterbrochen" : "Verbindung fehlgeschlagen";
