@@ -549,14 +549,13 @@ public partial class MainWindow : Window
         grid.Children.Add(text);
         grid.Children.Add(buttons);
 
-        var border = new Border
+        return new Border
         {
             Background = (Brush)FindResource("Bg"),
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(12),
             Child = grid,
         };
-        return border;
     }
 
     private Button Small(string caption, Action click, bool accent = false)
