@@ -357,12 +357,11 @@ public partial class MainWindow : Window
             ViewerView.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
             var viewingHome = inside && !show && _model.HasViewers;
             SessionBar.Visibility = viewingHome ? Visibility.Visible : Visibility.Collapsed;
-            // 52 matches the SessionBar height in the XAML. HomeView and AgentBanner move below
-            // the bar only while it is shown, so both values must change with that height.
-            HomeView.Margin = new Thickness(0, viewingHome ? 52 : 0, 0, 0);
+            // HomeView and AgentBanner move below the bar only while it is shown.
+            HomeView.Margin = new Thickness(0, viewingHome ? SessionBar.Height : 0, 0, 0);
             AgentBanner.Visibility = inside && !show && _model.Mode != AppMode.Host && _model.AgentLive
                 ? Visibility.Visible : Visibility.Collapsed;
-            AgentBanner.Margin = new Thickness(0, viewingHome ? 52 : 0, 0, 0);
+            AgentBanner.Margin = new Thickness(0, viewingHome ? SessionBar.Height : 0, 0, 0);
 
             HeaderStatus.Text = _model.AgentLive ? _model.AgentMessage : _model.Status;
             // Green for a live session or live agent access, red for "error", muted otherwise.
